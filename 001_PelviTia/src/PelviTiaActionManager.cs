@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Solrotia.MIPPluginCommons.Licence;
-using PelviTia.views.settings.data.model;
 using VideoOS.Platform;
 using VideoOS.Platform.Data;
 using VideoOS.Platform.Messaging;
@@ -155,7 +154,7 @@ namespace PelviTia
 
                 // Only trial licences are rejected once past their expiry date, compared in local
                 // time.
-                if (licence.ExpiryDateDateTime < DateTime.Now && licence.LicenceType == LicenceType.Trial)
+                if (licence.ExpiryDateDateTime < DateTime.Now && licence.LicenceType == LicenceType.Grace)
                 {
                     EnvironmentManager.Instance.Log(false, "Ixrivo Intrusion background thread", "Licences expired");
                     return;

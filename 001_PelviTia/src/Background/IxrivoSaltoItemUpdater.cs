@@ -573,7 +573,7 @@ namespace PelviTia.Background
                     })
                     .MainTableTemplate(template =>
                     {
-                        template.BasicTemplate(BasicTemplate.ZebraStrippingTemplate);
+                        template.BasicTemplate(BasicTemplate.ClassicTemplate);
                     })
                     .MainTablePreferences(table =>
                     {

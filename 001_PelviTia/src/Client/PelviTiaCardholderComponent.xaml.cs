@@ -14,8 +14,6 @@ using System.Xml.Serialization;
 using PelviTia.Background;
 using PelviTia.Data;
 using VideoOS.Platform;
-using VideoOS.Platform.Client;
-using VideoOS.Platform.ConfigurationItems;
 using VideoOS.Platform.Messaging;
 
 namespace PelviTia.Client

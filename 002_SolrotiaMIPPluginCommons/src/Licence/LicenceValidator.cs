@@ -14,6 +14,7 @@ using VideoOS.Platform.Messaging;
 using System.Windows.Forms;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using Message = VideoOS.Platform.Messaging.Message;
 
 namespace Solrotia.MIPPluginCommons.Licence {
     public class LicenceValidator {
