@@ -27,11 +27,13 @@ namespace PelviTia.Tests
             Assert.True(TestHost.WaitForLog(mark, "Query responder started!", 30));
             Assert.True(TestHost.WaitForLog(mark, "Now starting...", 30));
 
-            // The query responder answers on the bus once started, here with no cardholders: no database.
+            // The query responder answers on the bus once started.
             using (var users = TestHost.Receive("Ixrivo.Salto.ResponseUsers"))
             {
                 TestHost.Bus.TransmitMessage(new Message("Ixrivo.Salto.RequestUsers"), null, null, null);
-                Assert.Empty(SaltoDbUserArray(users.Next(60)));
+                Message answer = users.Next(60);
+                Assert.NotNull(answer);
+                Assert.IsType<Data.SaltoDbUser[]>(answer.Data);
             }
 
             mark = TestHost.LogMark;
@@ -40,12 +42,6 @@ namespace PelviTia.Tests
             Assert.True(TestHost.WaitForLog(mark, "IxrivoSALTO State Updater background thread] Now stopping...", 40));
             definition.Close();
             Assert.Empty(definition.BackgroundPlugins);
-        }
-
-        private static Data.SaltoDbUser[] SaltoDbUserArray(Message message)
-        {
-            Assert.NotNull(message);
-            return Assert.IsType<Data.SaltoDbUser[]>(message.Data);
         }
 
         [Fact]

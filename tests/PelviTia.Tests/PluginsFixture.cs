@@ -1,0 +1,74 @@
+using System;
+using System.Threading;
+using PelviTia.Background;
+using VideoOS.Platform.Messaging;
+using Xunit;
+
+namespace PelviTia.Tests
+{
+    /// <summary>
+    /// The plug-ins started once, as the host does, for the tests that talk to them through the bus.
+    /// </summary>
+    public sealed class PluginsFixture : IDisposable
+    {
+        private readonly PelviTiaDefinition _definition = new PelviTiaDefinition();
+
+        public PluginsFixture()
+        {
+            TestHost.Start();
+            int mark = TestHost.LogMark;
+            _definition.Init();
+            _definition.BackgroundPlugins.ForEach(x => x.Init());
+            if (!TestHost.WaitForLog(mark, "Query responder started!", 30) || !TestHost.WaitForLog(mark, "Now starting...", 30))
+            {
+                throw new TimeoutException("The plug-ins did not start");
+            }
+        }
+
+        /// <summary>
+        /// Sends a request behind the licence gate: the flag is set before each try, since the licence
+        /// thread clears it, until the answer comes or the deadline passes.
+        /// </summary>
+        public Message Licensed(Message request, string responseId, int seconds = 30)
+        {
+            using (var response = TestHost.Receive(responseId))
+            {
+                DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
+                while (DateTime.UtcNow < deadline)
+                {
+                    IxrivoSaltoItemUpdater.SaltoLicenceValid = true;
+                    TestHost.Bus.TransmitMessage(request, null, null, null);
+                    Message answer = response.Next(1);
+                    if (answer != null)
+                    {
+                        return answer;
+                    }
+                }
+                return null;
+            }
+        }
+
+        /// <summary>Sends a request and waits for its answer.</summary>
+        public Message Ask(Message request, string responseId, int seconds = 30)
+        {
+            using (var response = TestHost.Receive(responseId))
+            {
+                TestHost.Bus.TransmitMessage(request, null, null, null);
+                return response.Next(seconds);
+            }
+        }
+
+        public void Dispose()
+        {
+            IxrivoSaltoItemUpdater.SaltoLicenceValid = false;
+            _definition.BackgroundPlugins.ForEach(x => x.Close());
+            _definition.Close();
+            Thread.Sleep(1000);
+        }
+    }
+
+    [CollectionDefinition("Plug-ins")]
+    public class PluginsCollection : ICollectionFixture<PluginsFixture>
+    {
+    }
+}
