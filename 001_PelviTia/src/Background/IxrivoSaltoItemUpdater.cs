@@ -84,7 +84,7 @@ namespace PelviTia.Background
     <RequestName>{0}</RequestName>
     <Params>
         <ExtDoorIDList>
-            <ExtDoorId>{1}</ExtDoorId>
+            <ExtDoorID>{1}</ExtDoorID>
         </ExtDoorIDList>
     </Params>
 </RequestCall>
@@ -314,16 +314,17 @@ namespace PelviTia.Background
                     using (var context = new PelviTia.Data.SaltoDbContext(new System.Data.SqlClient.SqlConnection(Admin.Utility.SQL_CONNECTION_STRING()), true))
                     {
                         SaltoAuditEntry eventEntry = new SaltoAuditEntry();
+                        string door = item.Properties["ExtDoorID"];
                         switch (item.Properties["ItemType"])
                         {
                             case "Room":
-                                eventEntry.Room = context.HotelRooms.FirstOrDefault(x => x.ExtDoorID == item.Properties["ExtDoorID"]);
+                                eventEntry.Room = context.HotelRooms.FirstOrDefault(x => x.ExtDoorID == door);
                                 break;
                             case "Locker":
-                                eventEntry.Locker = context.Lockers.FirstOrDefault(x => x.ExtDoorID == item.Properties["ExtDoorID"]);
+                                eventEntry.Locker = context.Lockers.FirstOrDefault(x => x.ExtDoorID == door);
                                 break;
                             default:
-                                eventEntry.Door = context.Doors.FirstOrDefault(x => x.ExtDoorID == item.Properties["ExtDoorID"]);
+                                eventEntry.Door = context.Doors.FirstOrDefault(x => x.ExtDoorID == door);
                                 break;
                         }
                         eventEntry.Camera1Id = item.Properties["Camera1"];
@@ -741,7 +742,7 @@ namespace PelviTia.Background
 
         private void ProcessUser(SaltoDbUser user, XDocument outerConfigNode)
         {
-            var configNode = outerConfigNode.Descendants("SaltoDbUser").ToList();
+            var configNode = outerConfigNode.Descendants("SaltoDBUser").ToList();
             List<SaltoDbUser> currentUSers = new List<SaltoDbUser>();
             foreach (var u in configNode)
             {
@@ -1063,7 +1064,7 @@ namespace PelviTia.Background
                 XmlNode options = Configuration.Instance.GetOptionsConfiguration(PelviTiaDefinition.UserSettingsGuid,
                                                                                  false);
                 XDocument outerConfigNode;
-                if (options.OuterXml == "")
+                if (options == null || options.OuterXml == "")
                 {
                     outerConfigNode = XDocument.Parse("<Root></Root>");
                 }

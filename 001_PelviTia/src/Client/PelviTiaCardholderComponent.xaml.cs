@@ -33,7 +33,7 @@ namespace PelviTia.Client
         }
 
         /// <summary>
-        /// One serializer is reused for every SaltoDbUser element in the options XML.
+        /// One serializer is reused for every SaltoDBUser element in the options XML.
         /// </summary>
         XmlSerializer userSerializer = new XmlSerializer(typeof(SaltoDbUser));
 
@@ -50,7 +50,7 @@ namespace PelviTia.Client
 
                     var mydoc = XDocument.Parse(configurationItem.OuterXml);
                     List<Cardholder> cardholders = new List<Cardholder>();
-                    foreach (var u in (from x in mydoc.Descendants("SaltoDbUser") select userSerializer.Deserialize(new System.IO.StringReader(x.ToString())) as SaltoDbUser).ToList())
+                    foreach (var u in (from x in mydoc.Descendants("SaltoDBUser") select userSerializer.Deserialize(new System.IO.StringReader(x.ToString())) as SaltoDbUser).ToList())
                     {
                         // Builds a 2x2 8-bit grey image with a stride of 2 bytes per row. Photo
                         // must therefore hold at least 4 bytes. A null or shorter array throws and
