@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts what the plug-in talks to on this machine, each only when it is not running yet: PostgreSQL
-# (Debian's cluster) with the role and databases of the example configuration, and the SQL Server
-# stand-in (stubs/SqlServer) on 127.0.0.1:14330 in front of it. Logs go to .run/.
+# (Debian's cluster) with the role and databases of the example configuration, the SQL Server
+# stand-in (stubs/SqlServer) on 127.0.0.1:14330 in front of it, and the SALTO server stand-in
+# (stubs/SaltoServer) on 127.0.0.1:8100 with stubs/SaltoServer/salto.xml. Logs go to .run/.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 mkdir -p .run
@@ -27,3 +28,5 @@ start() { # name port command...
 
 dotnet build -v q --nologo stubs/SqlServer >/dev/null
 start sqlserver 14330 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll --port 14330 --postgres "Host=127.0.0.1;Port=5432"
+dotnet build -v q --nologo stubs/SaltoServer >/dev/null
+start saltoserver 8100 dotnet stubs/SaltoServer/bin/Debug/net10.0/SaltoServer.dll --port 8100 --data stubs/SaltoServer/salto.xml --page-size 2
