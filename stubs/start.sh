@@ -30,3 +30,8 @@ dotnet build -v q --nologo stubs/SqlServer >/dev/null
 start sqlserver 14330 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll --port 14330 --postgres "Host=127.0.0.1;Port=5432"
 dotnet build -v q --nologo stubs/SaltoServer >/dev/null
 start saltoserver 8100 dotnet stubs/SaltoServer/bin/Debug/net10.0/SaltoServer.dll --port 8100 --data stubs/SaltoServer/salto.xml --page-size 2
+
+# The report's fonts, %SystemRoot%\fonts\arial.ttf and verdana.ttf: Debian's fonts under those names.
+mkdir -p .run/windows/fonts
+ln -sf /usr/share/fonts/truetype/liberation/LiberationSans-Regular.ttf .run/windows/fonts/arial.ttf
+ln -sf /usr/share/fonts/truetype/dejavu/DejaVuSans.ttf .run/windows/fonts/verdana.ttf
