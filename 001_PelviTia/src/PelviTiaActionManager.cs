@@ -152,7 +152,7 @@ namespace PelviTia
                     return;
                 }
 
-                // Only trial licences are rejected once past their expiry date, compared in local
+                // Only grace licences are rejected once past their expiry date, compared in local
                 // time.
                 if (licence.ExpiryDateDateTime < DateTime.Now && licence.LicenceType == LicenceType.Grace)
                 {

@@ -20,10 +20,7 @@ namespace PelviTia.Admin
         {
             get
             {
-                if (!configured)
-                {
-                    UpdateConfig(Utility.ServerSettings());
-                }
+                EnsureConfig();
                 return serverHost;
             }
         }
@@ -32,11 +29,16 @@ namespace PelviTia.Admin
         {
             get
             {
-                if (!configured)
-                {
-                    UpdateConfig(Utility.ServerSettings());
-                }
+                EnsureConfig();
                 return serverPort;
+            }
+        }
+
+        private static void EnsureConfig()
+        {
+            if (!configured)
+            {
+                UpdateConfig(Utility.ServerSettings());
             }
         }
 
