@@ -71,7 +71,7 @@ namespace PelviTia.Tests
             // Three passes start, so two have ended, whatever ran before.
             Assert.True(SyncPassStarts() && SyncPassStarts() && SyncPassStarts());
 
-            using (var context = new SaltoDbContext(new System.Data.SqlClient.SqlConnection(Utility.SQL_CONNECTION_STRING()), true))
+            using (var context = PluginsFixture.Database())
             {
                 Assert.Equal(new[] { "D001", "D002", "D003" }, context.Doors.Where(x => x.ExtDoorID.StartsWith("D00")).Select(x => x.ExtDoorID).OrderBy(x => x));
                 Assert.Equal(new[] { "L001", "L002" }, context.Lockers.Where(x => x.ExtDoorID.StartsWith("L00")).Select(x => x.ExtDoorID).OrderBy(x => x));
@@ -100,7 +100,7 @@ namespace PelviTia.Tests
             SaltoAuditEntry closed = Post("Ixrivo.Salto.CloseDoor", door.FQID, new[] { "Ixrivo.Salto.CloseDoor", "tester" });
             Assert.Equal(-1003001, closed.Operation);
             Assert.Equal(1, ServerDoorStatus("D001"));
-            using (var context = new SaltoDbContext(new System.Data.SqlClient.SqlConnection(Utility.SQL_CONNECTION_STRING()), true))
+            using (var context = PluginsFixture.Database())
             {
                 Assert.Equal(new[] { -1003000, -1003001 }, context.AuditEntries.Where(x => x.EventId == opened.EventId || x.EventId == closed.EventId)
                     .OrderBy(x => x.EventId).Select(x => x.Operation).ToArray());

@@ -25,15 +25,10 @@ namespace PelviTia.Tests
             _plugins = plugins;
         }
 
-        private static SaltoDbContext Context(string connectionString = null)
-        {
-            return new SaltoDbContext(new SqlConnection(connectionString ?? Utility.SQL_CONNECTION_STRING()), true);
-        }
-
         private SaltoDbUser AddUser(string id, string first, string last, byte[] photo, string connectionString = null)
         {
             var user = new SaltoDbUser { ExtUserID = _run + id, FirstName = first, LastName = _run + last, Photo = photo, PhoneNumber = "1" };
-            using (var context = Context(connectionString))
+            using (var context = PluginsFixture.Database(connectionString))
             {
                 context.Users.Add(user);
                 context.SaveChanges();
@@ -71,7 +66,7 @@ namespace PelviTia.Tests
 
             byte[] photo = Enumerable.Range(0, 20000).Select(x => (byte)x).ToArray();
             TestHost.Bus.TransmitMessage(new Message("Ixrivo.Salto.UpdatePhoto", new[] { Encoding.UTF8.GetBytes(user.ExtUserID), photo }), null, null, null);
-            using (var context = Context())
+            using (var context = PluginsFixture.Database())
             {
                 Assert.Equal(photo, context.Users.Single(x => x.ExtUserID == user.ExtUserID).Photo);
             }
@@ -83,7 +78,7 @@ namespace PelviTia.Tests
             SaltoDbUser user = AddUser("t", "Tom", "Text", null);
             TestHost.Bus.TransmitMessage(new Message("Ixrivo.Salto.UpdateUser", new[] { user.ExtUserID, "555-0100", "gpf one", "gpf two" }), null, null, null);
             TestHost.Bus.TransmitMessage(new Message("Ixrivo.Salto.UpdateUser", new[] { user.ExtUserID, "ignored", "x" }), null, null, null);
-            using (var context = Context())
+            using (var context = PluginsFixture.Database())
             {
                 SaltoDbUser saved = context.Users.Single(x => x.ExtUserID == user.ExtUserID);
                 Assert.Equal("555-0100", saved.PhoneNumber);
@@ -97,7 +92,7 @@ namespace PelviTia.Tests
         {
             string door = _run + "D";
             SaltoDbUser user = AddUser("u", "Una", "Audit", null);
-            using (var context = Context())
+            using (var context = PluginsFixture.Database())
             {
                 context.AuditEntries.Add(new SaltoAuditEntry { DoorId = door, EventDate = DateTime.UtcNow.AddMinutes(-2), Operation = (int)SaltoOperation.DoorOpenedByOperator, SubjectType = SaltoSubjectType.SoftwareOperator, SubjectName = "operator" });
                 context.AuditEntries.Add(new SaltoAuditEntry { DoorId = door, EventDate = DateTime.UtcNow.AddMinutes(-1), Operation = (int)SaltoOperation.DoorClosedByOperator, SubjectType = SaltoSubjectType.CardHolder, SubjectId = user.ExtUserID, SubjectName = "Una Audit" });
@@ -123,7 +118,7 @@ namespace PelviTia.Tests
         public void ItemStateListsUsersDoorsLockersAndRoomsAsXml()
         {
             SaltoDbUser user = AddUser("i", "Ida", "Items", null);
-            using (var context = Context())
+            using (var context = PluginsFixture.Database())
             {
                 context.Doors.Add(new SaltoDbDoor { ExtDoorID = _run + "D", Name = "Door " + _run });
                 context.Lockers.Add(new SaltoDbLocker { ExtDoorID = _run + "L", Name = "Locker " + _run });

@@ -48,6 +48,12 @@ namespace PelviTia.Tests
             }
         }
 
+        /// <summary>The plug-in's database context, on the configured connection string or another.</summary>
+        public static Data.SaltoDbContext Database(string connectionString = null)
+        {
+            return new Data.SaltoDbContext(new System.Data.SqlClient.SqlConnection(connectionString ?? Admin.Utility.SQL_CONNECTION_STRING()), true);
+        }
+
         /// <summary>Sends a request and waits for its answer.</summary>
         public Message Ask(Message request, string responseId, int seconds = 30)
         {

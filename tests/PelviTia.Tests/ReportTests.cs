@@ -60,7 +60,7 @@ namespace PelviTia.Tests
         {
             string run = Guid.NewGuid().ToString("N").Substring(0, 6);
             DateTime day = new DateTime(2000, 1, 1).AddDays(new Random().Next(3650));
-            using (var context = new SaltoDbContext(new System.Data.SqlClient.SqlConnection(Utility.SQL_CONNECTION_STRING()), true))
+            using (var context = PluginsFixture.Database())
             {
                 context.AuditEntries.Add(new SaltoAuditEntry { EventDate = day.AddHours(9), DoorId = "A" + run, DoorName = "DoorA" + run, SubjectType = SaltoSubjectType.CardHolder, SubjectId = "UA" + run, SubjectName = "Ann" + run, Operation = -1003000 });
                 context.AuditEntries.Add(new SaltoAuditEntry { EventDate = day.AddHours(10), DoorId = "B" + run, DoorName = "DoorB" + run, SubjectType = SaltoSubjectType.CardHolder, SubjectId = "UB" + run, SubjectName = "Bob" + run, Operation = -1003001, IsExit = true });
