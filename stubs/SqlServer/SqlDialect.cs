@@ -105,10 +105,10 @@ public static class SqlDialect
                     int open = NextIndex(tokens, i);
                     if (open >= 0 && tokens[open].Text == "(")
                     {
-                        int close = Matching(tokens, open);
+                        int close = Closing(tokens, open + 1);
                         string arguments = string.Concat(tokens.Skip(open + 1).Take(close - open - 1).Select(x => x.Text)).Trim();
-                        text = arguments.Equals("max", StringComparison.OrdinalIgnoreCase) || type is "bytea" or "timestamp" or "time"
-                            ? (type == "bytea" ? "bytea" : type is "timestamp" or "time" ? type : "text")
+                        text = type is "bytea" or "timestamp" or "time" ? type
+                            : arguments.Equals("max", StringComparison.OrdinalIgnoreCase) ? "text"
                             : type + "(" + arguments + ")";
                         i = close;
                     }
@@ -126,14 +126,14 @@ public static class SqlDialect
                     int last = limitAt;
                     if (count == "(")
                     {
-                        last = Matching(tokens, limitAt);
+                        last = Closing(tokens, limitAt + 1);
                         count = string.Concat(tokens.Skip(limitAt + 1).Take(last - limitAt - 1).Select(x => x.Kind == Kind.Parameter ? Parameter(parameters, x.Value) : x.Text));
                     }
                     else if (tokens[limitAt].Kind == Kind.Parameter)
                     {
                         count = Parameter(parameters, tokens[limitAt].Value);
                     }
-                    int end = ScopeEnd(tokens, i);
+                    int end = Closing(tokens, i);
                     before[end] = (before.TryGetValue(end, out string existing) ? existing : "") + " LIMIT " + count;
                     text = "";
                     i = last;
@@ -147,7 +147,7 @@ public static class SqlDialect
                     break;
                 case Kind.Word when token.Value is "COUNT" or "COUNT_BIG" && next?.Text == "(":
                 {
-                    int close = Matching(tokens, NextIndex(tokens, i));
+                    int close = Closing(tokens, NextIndex(tokens, i) + 1);
                     text = "CAST(COUNT";
                     after[close] = " AS " + (token.Value == "COUNT" ? "integer" : "bigint") + ")";
                     break;
@@ -201,23 +201,14 @@ public static class SqlDialect
         return -1;
     }
 
-    private static int Matching(List<Token> tokens, int open)
+    /// <summary>
+    /// The first ")" from <paramref name="from"/> on that closes a parenthesis opened before it: for an
+    /// opening parenthesis' next token its match, for a SELECT the end of its query; the end if none.
+    /// </summary>
+    private static int Closing(List<Token> tokens, int from)
     {
         int depth = 0;
-        for (int j = open; j < tokens.Count; j++)
-        {
-            if (tokens[j].Kind != Kind.Symbol) { continue; }
-            if (tokens[j].Text == "(") { depth++; }
-            if (tokens[j].Text == ")" && --depth == 0) { return j; }
-        }
-        return tokens.Count - 1;
-    }
-
-    /// <summary>Where the query that a SELECT starts ends: the closing parenthesis around it, or the end.</summary>
-    private static int ScopeEnd(List<Token> tokens, int i)
-    {
-        int depth = 0;
-        for (int j = i; j < tokens.Count; j++)
+        for (int j = from; j < tokens.Count; j++)
         {
             if (tokens[j].Kind != Kind.Symbol) { continue; }
             if (tokens[j].Text == "(") { depth++; }

@@ -400,7 +400,7 @@ public sealed class TdsSession
             Type type = _columnTypes[i];
             if (value == null || value is DBNull)
             {
-                if (type == typeof(byte[]) || !IsFixed(type))
+                if (!IsFixed(type))
                 {
                     WriteUInt64(ulong.MaxValue);
                 }
