@@ -40,11 +40,6 @@ namespace PelviTia.Tests
                 .Single(x => (string)x.Element("DoorID") == extDoorId).Element("DoorStatus");
         }
 
-        private static bool HoldLicenceUntil(Func<bool> done, int seconds)
-        {
-            return TestHost.WaitFor(() => { IxrivoSaltoItemUpdater.SaltoLicenceValid = true; return done(); }, seconds);
-        }
-
         private static SaltoAuditEntry Post(string messageId, FQID related, string[] data)
         {
             using (var audit = TestHost.Receive("Ixrivo.Salto.AuditEvents"))
@@ -62,7 +57,7 @@ namespace PelviTia.Tests
         {
             var orphan = new Item(new FQID(Configuration.Instance.ServerFQID.ServerId, FolderType.No, PelviTiaDefinition.PelviTiaKind) { ObjectId = Guid.NewGuid() }, "(Door) no id");
             Configuration.Instance.SaveItemConfiguration(PelviTiaDefinition.PelviTiaPluginId, orphan);
-            return HoldLicenceUntil(() => Configuration.Instance.GetItemConfiguration(PelviTiaDefinition.PelviTiaPluginId, PelviTiaDefinition.PelviTiaKind, orphan.FQID.ObjectId) == null, 100);
+            return PluginsFixture.HoldLicenceUntil(() => Configuration.Instance.GetItemConfiguration(PelviTiaDefinition.PelviTiaPluginId, PelviTiaDefinition.PelviTiaKind, orphan.FQID.ObjectId) == null, 100);
         }
 
         [Fact]
@@ -143,7 +138,7 @@ namespace PelviTia.Tests
             using (var statuses = TestHost.Receive("Ixrivo.Salto.DoorStatuses"))
             {
                 SaltoOnlineDoorStatus[] last = null;
-                Assert.True(HoldLicenceUntil(() =>
+                Assert.True(PluginsFixture.HoldLicenceUntil(() =>
                 {
                     last = (SaltoOnlineDoorStatus[])statuses.Next(1)?.Data ?? last;
                     return last != null && last.Any(x => x.DoorID == "D001" && x.BatteryLevel == 80) && last.Any(x => x.DoorID == "D003");

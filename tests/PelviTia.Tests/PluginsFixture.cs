@@ -26,25 +26,25 @@ namespace PelviTia.Tests
         }
 
         /// <summary>
-        /// Sends a request behind the licence gate: the flag is set before each try, since the licence
-        /// thread clears it, until the answer comes or the deadline passes.
+        /// Holds the licence flag, which the licence thread clears, until the condition holds or the deadline passes.
         /// </summary>
+        public static bool HoldLicenceUntil(Func<bool> done, int seconds)
+        {
+            return TestHost.WaitFor(() => { IxrivoSaltoItemUpdater.SaltoLicenceValid = true; return done(); }, seconds);
+        }
+
+        /// <summary>Sends a request behind the licence gate, again each second, until the answer comes.</summary>
         public Message Licensed(Message request, string responseId, int seconds = 30)
         {
             using (var response = TestHost.Receive(responseId))
             {
-                DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
-                while (DateTime.UtcNow < deadline)
+                Message answer = null;
+                HoldLicenceUntil(() =>
                 {
-                    IxrivoSaltoItemUpdater.SaltoLicenceValid = true;
                     TestHost.Bus.TransmitMessage(request, null, null, null);
-                    Message answer = response.Next(1);
-                    if (answer != null)
-                    {
-                        return answer;
-                    }
-                }
-                return null;
+                    return (answer = response.Next(1)) != null;
+                }, seconds);
+                return answer;
             }
         }
 
