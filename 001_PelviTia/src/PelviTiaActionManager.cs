@@ -179,13 +179,13 @@ namespace PelviTia
                 if (actionId == openDoor.Id)
                 {
                     message = "Ixrivo.Salto.OpenDoor";
-                    EnvironmentManager.Instance.PostMessage(new VideoOS.Platform.Messaging.Message(message, item, new string[] { message, supportInfo }), item,sourceEvent.EventHeader.Source.FQID);
+                    EnvironmentManager.Instance.PostMessage(new VideoOS.Platform.Messaging.Message(message, item, new string[] { message, supportInfo }), item,sourceEvent?.EventHeader.Source.FQID);
                 }
 
                 else if (actionId == closeDoor.Id)
                 {
                     message = "Ixrivo.Salto.CloseDoor";
-                    EnvironmentManager.Instance.PostMessage(new VideoOS.Platform.Messaging.Message(message, item, new string[] { message, supportInfo }), item,sourceEvent.EventHeader.Source.FQID);
+                    EnvironmentManager.Instance.PostMessage(new VideoOS.Platform.Messaging.Message(message, item, new string[] { message, supportInfo }), item,sourceEvent?.EventHeader.Source.FQID);
                 }
 
                 else if (actionId == evacuate.Id)
@@ -196,7 +196,7 @@ namespace PelviTia
                     // Zone commands carry the support info first and then the external door ids,
                     // e.g. {"(Rule triggered)", "12", "15"}. Door commands instead carry {message,
                     // supportInfo}.
-                    EnvironmentManager.Instance.PostMessage(new VideoOS.Platform.Messaging.Message(message, item, new string[] { supportInfo }.Concat(doorExternalId).ToArray()), item,sourceEvent.EventHeader.Source.FQID); 
+                    EnvironmentManager.Instance.PostMessage(new VideoOS.Platform.Messaging.Message(message, item, new string[] { supportInfo }.Concat(doorExternalId).ToArray()), item,sourceEvent?.EventHeader.Source.FQID); 
                 }
 
                 else if (actionId == lockdown.Id)
@@ -204,7 +204,7 @@ namespace PelviTia
                     string[] doorExternalId = getDoorIds(item);
 
                     message = "Ixrivo.Salto.LockdownClose";
-                    EnvironmentManager.Instance.PostMessage(new VideoOS.Platform.Messaging.Message(message, item, new string[] { supportInfo }.Concat(doorExternalId).ToArray()), item,sourceEvent.EventHeader.Source.FQID);
+                    EnvironmentManager.Instance.PostMessage(new VideoOS.Platform.Messaging.Message(message, item, new string[] { supportInfo }.Concat(doorExternalId).ToArray()), item,sourceEvent?.EventHeader.Source.FQID);
                 }
 
                 else if (actionId == endemergency.Id)
@@ -212,11 +212,11 @@ namespace PelviTia
                     string[] doorExternalId = getDoorIds(item);
 
                     message = "Ixrivo.Salto.LockdownEnd";
-                    EnvironmentManager.Instance.PostMessage(new VideoOS.Platform.Messaging.Message(message, item, new string[] { supportInfo }.Concat(doorExternalId).ToArray()), item,sourceEvent.EventHeader.Source.FQID);
+                    EnvironmentManager.Instance.PostMessage(new VideoOS.Platform.Messaging.Message(message, item, new string[] { supportInfo }.Concat(doorExternalId).ToArray()), item,sourceEvent?.EventHeader.Source.FQID);
                 }
 
                 //send message to control framework
-                EnvironmentManager.Instance.PostMessage(new VideoOS.Platform.Messaging.Message(VideoOS.Platform.Messaging.MessageId.Control.TriggerCommand, item, message), item,sourceEvent.EventHeader.Source.FQID);
+                EnvironmentManager.Instance.PostMessage(new VideoOS.Platform.Messaging.Message(VideoOS.Platform.Messaging.MessageId.Control.TriggerCommand, item, message), item,sourceEvent?.EventHeader.Source.FQID);
 
             }
         }

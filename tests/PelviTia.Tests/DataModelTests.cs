@@ -27,7 +27,7 @@ namespace PelviTia.Tests
             item.Properties["OpenTimeADA"] = "not a number";
             SaltoDbDoor back = SaltoDbDoor.ConvertItemToDoor(item);
             Assert.Equal("D9", back.ExtDoorID);
-            Assert.Equal("(Door) Main Entry", back.Name);
+            Assert.Equal("Main Entry", back.Name);
             Assert.Equal(42, back.BatteryStatus);
             Assert.Equal(5, back.OpenTime);
             Assert.Equal(true, back.AuditOnKeys);
@@ -47,12 +47,13 @@ namespace PelviTia.Tests
             Item locker = SaltoDbLocker.ConvertLockerToItem(new SaltoDbLocker { ExtDoorID = "L1", Name = "A1", BatteryStatus = 7 });
             Assert.Equal("(Locker) A1", locker.Name);
             SaltoDbLocker lockerBack = SaltoDbLocker.ConvertItemToLocker(locker);
-            Assert.Equal("(Locker) A1", lockerBack.Name);
+            Assert.Equal("A1", lockerBack.Name);
+            Assert.Equal("(Locker) A1", SaltoDbLocker.ConvertLockerToItem(lockerBack).Name);
             Assert.Equal(7, lockerBack.BatteryStatus);
 
             Item room = SaltoDbRoom.ConvertRoomToItem(new SaltoDbRoom { ExtDoorID = "R1", Name = "101" });
             Assert.Equal("(Room) 101", room.Name);
-            Assert.Equal("(Room) (Room) 101", SaltoDbRoom.ConvertItemToRoom(room).Name);
+            Assert.Equal("101", SaltoDbRoom.ConvertItemToRoom(room).Name);
             Assert.Equal("R1", SaltoDbRoom.ConvertItemToRoom(room).ExtDoorID);
         }
 

@@ -51,6 +51,9 @@ namespace PelviTia.Tests
 
             var archived = (SaltoDbUser[])_plugins.Ask(new Message("Ixrivo.Salto.RequestUsers", archive), "Ixrivo.Salto.ResponseUsers").Data;
             Assert.Equal(new[] { _run + "x" }, archived.Where(x => x.ExtUserID.StartsWith(_run)).Select(x => x.ExtUserID));
+            // Only the database is taken from the request: the server stays the configured one.
+            var otherServer = (SaltoDbUser[])_plugins.Ask(new Message("Ixrivo.Salto.RequestUsers", archive.Replace(",14330", ",14331")), "Ixrivo.Salto.ResponseUsers").Data;
+            Assert.Equal(new[] { _run + "x" }, otherServer.Where(x => x.ExtUserID.StartsWith(_run)).Select(x => x.ExtUserID));
         }
 
         [Fact]

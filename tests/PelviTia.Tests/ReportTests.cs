@@ -59,7 +59,8 @@ namespace PelviTia.Tests
         public void ReportHoldsTheEntriesOfTheDateRangeAndFilters()
         {
             string run = Guid.NewGuid().ToString("N").Substring(0, 6);
-            DateTime day = new DateTime(2000, 1, 1).AddDays(new Random().Next(3650));
+            // The first of a year: the day before it is in another year.
+            DateTime day = new DateTime(2000 + new Random().Next(900), 1, 1);
             using (var context = PluginsFixture.Database())
             {
                 context.AuditEntries.Add(new SaltoAuditEntry { EventDate = day.AddHours(9), DoorId = "A" + run, DoorName = "DoorA" + run, SubjectType = SaltoSubjectType.CardHolder, SubjectId = "UA" + run, SubjectName = "Ann" + run, Operation = -1003000 });
@@ -76,6 +77,12 @@ namespace PelviTia.Tests
             Assert.Contains("Exit", all);
             Assert.Contains("Selected Date: " + day.ToString("yyyy-MM-dd"), all);
 
+            // Newest first, by time and not by the text of the date.
+            ReportRequestObject twoDays = Request(day);
+            twoDays.FromDate = day.AddDays(-1);
+            string both = Report(twoDays);
+            Assert.Equal(new[] { "Op", "Bob", "Ann", "Early" }, names(both).OrderBy(x => both.IndexOf(x + run)));
+
             ReportRequestObject cardholder = Request(day);
             cardholder.CardholderFilterIsChecked = true;
             cardholder.selectedUsers.Add(new SaltoDbUser { ExtUserID = "UA" + run });
@@ -90,6 +97,15 @@ namespace PelviTia.Tests
             eventType.EventTypeFilterIsChecked = true;
             eventType.selectedEventTypes.Add(-1003002);
             Assert.Equal(new[] { "Op" }, names(Report(eventType)));
+        }
+
+        [Fact]
+        public void DayAndWeekStartAtMidnight()
+        {
+            DateTime now = new DateTime(2026, 12, 10, 15, 4, 5).AddTicks(1234567);
+            Assert.Equal(new DateTime(2026, 12, 10), now.StartOfDay());
+            Assert.Equal(new DateTime(2026, 12, 7), now.StartOfWeek(DayOfWeek.Monday));
+            Assert.Equal(new DateTime(2026, 12, 10, 23, 59, 59, 999), now.EndOfDay());
         }
 
         [Fact]

@@ -11,8 +11,7 @@ namespace PelviTia.Background
             temp = temp.AddHours(-dt.Hour);
             temp = temp.AddMinutes(-dt.Minute);
             temp = temp.AddSeconds(-dt.Second);
-            temp = temp.AddMilliseconds(-dt.Millisecond);
-            return temp.AddMilliseconds(-1);
+            return temp.AddTicks(-(temp.Ticks % TimeSpan.TicksPerSecond));
         }
 
         public static DateTime EndOfDay(this DateTime dt)
@@ -21,7 +20,7 @@ namespace PelviTia.Background
             temp = temp.AddHours(-dt.Hour);
             temp = temp.AddMinutes(-dt.Minute);
             temp = temp.AddSeconds(-dt.Second);
-            temp = temp.AddMilliseconds(-temp.Millisecond);
+            temp = temp.AddTicks(-(temp.Ticks % TimeSpan.TicksPerSecond));
             return temp.AddMilliseconds(-1);
         }
 
@@ -30,7 +29,7 @@ namespace PelviTia.Background
             var temp = dt.AddHours(-dt.Hour);
             temp = temp.AddMinutes(-dt.Minute);
             temp = temp.AddSeconds(-dt.Second);
-            return temp.AddMilliseconds(-temp.Millisecond);
+            return temp.AddTicks(-(temp.Ticks % TimeSpan.TicksPerSecond));
         }
     }
 }

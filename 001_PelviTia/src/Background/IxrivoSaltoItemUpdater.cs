@@ -671,7 +671,7 @@ namespace PelviTia.Background
                                 }
                             }
 
-                            query.ToList().ForEach(x =>
+                            query.OrderByDescending(x => x.EventDate).ToList().ForEach(x =>
                             {
                                 PelviTiaReportForm.AuditTraceItem item = new PelviTiaReportForm.AuditTraceItem()
                                 {
@@ -684,7 +684,6 @@ namespace PelviTia.Background
                                 auditList.Add(item);
                             });
                         }
-                        auditList = auditList.OrderByDescending(x => x.EventDate).ToList();
                         dataSource.StronglyTypedList(auditList);
                     })
                     .GenerateAsByteArray();

@@ -137,6 +137,7 @@ namespace PelviTia.Background
                 }
                 catch (Exception excpt)
                 {
+                    EnvironmentManager.Instance.Log(true, "IxrivoSALTO State Updater background thread", "Cannot read doors, lockers and rooms: " + excpt.Message);
                 }
                 Thread.Sleep(60000);
             }
@@ -303,8 +304,9 @@ namespace PelviTia.Background
                     ThreadPool.QueueUserWorkItem(x => UpdateDoorStatuses(x), onlineDoorStatus);
                     EnvironmentManager.Instance.SendMessage(new Message("Ixrivo.Salto.DoorStatuses", onlineDoorStatus.ToArray()));
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    EnvironmentManager.Instance.Log(true, "IxrivoSALTO State Updater background thread", "Cannot get the online door states: " + e.Message);
                 }
             }
 

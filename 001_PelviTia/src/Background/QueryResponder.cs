@@ -75,7 +75,8 @@ namespace PelviTia.Background
 
                 if (message.Data is string)
                 {
-                    cs = message.Data as string;
+                    // Only the database is taken from the request: server and login stay the configured ones
+                    cs = new SqlConnectionStringBuilder(cs) { InitialCatalog = new SqlConnectionStringBuilder(message.Data as string).InitialCatalog }.ConnectionString;
                 }
                 using (SqlConnection sqlConnection = new SqlConnection(cs))
                 {
@@ -253,10 +254,10 @@ namespace PelviTia.Background
         /// </summary>
         public override void Close()
         {
-            comms.UnRegisterCommunicationFilter(queryUsers);
-            comms.UnRegisterCommunicationFilter(savePhoto);
-            comms.UnRegisterCommunicationFilter(getPhoto);
-            comms.UnRegisterCommunicationFilter(updateUserText);
+            comms?.UnRegisterCommunicationFilter(queryUsers);
+            comms?.UnRegisterCommunicationFilter(savePhoto);
+            comms?.UnRegisterCommunicationFilter(getPhoto);
+            comms?.UnRegisterCommunicationFilter(updateUserText);
             MessageCommunicationManager.Stop(EnvironmentManager.Instance.CurrentSite.ServerId);
         }
 
@@ -271,8 +272,7 @@ namespace PelviTia.Background
                 EnvironmentManager.Instance.Log(false, "SALTO QueryResponder", "Query responder starting!");
 
                 MessageCommunicationManager.Start(EnvironmentManager.Instance.CurrentSite.ServerId);
-                // Turn Off message security
-                MessageCommunicationManager.Security = MessageCommunicationManager.SecurityLevel.None;
+                MessageCommunicationManager.Security = MessageCommunicationManager.SecurityLevel.High;
                 Thread.Sleep(10000);
                 comms = MessageCommunicationManager.Get(EnvironmentManager.Instance.CurrentSite.ServerId);
                 for (int i = 0; i < 50; i++)

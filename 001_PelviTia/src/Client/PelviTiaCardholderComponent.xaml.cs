@@ -52,10 +52,8 @@ namespace PelviTia.Client
                     List<Cardholder> cardholders = new List<Cardholder>();
                     foreach (var u in (from x in mydoc.Descendants("SaltoDBUser") select userSerializer.Deserialize(new System.IO.StringReader(x.ToString())) as SaltoDbUser).ToList())
                     {
-                        // Builds a 2x2 8-bit grey image with a stride of 2 bytes per row. Photo
-                        // must therefore hold at least 4 bytes. A null or shorter array throws and
-                        // ends in the catch.
-                        var img = BitmapSource.Create(2, 2, 300, 300, PixelFormats.Indexed8, BitmapPalettes.Gray256, u.Photo, 2);
+                        // Decodes the stored photo (PNG, JPEG, ...); a user without a photo is listed without a picture.
+                        BitmapSource img = u.Photo == null || u.Photo.Length == 0 ? null : BitmapFrame.Create(new MemoryStream(u.Photo), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
 
                         // Only CurrentKeyStatus 0 shows as denied. A null status or any other
                         // value shows as granted.
@@ -74,12 +72,9 @@ namespace PelviTia.Client
                 }
 
                 VideoOS.Platform.Configuration.Instance.RefreshConfiguration(PelviTiaDefinition.PelviTiaKind);
-                
-                Thread.Sleep(60000);
             }
             catch (Exception)
             {
-                Thread.Sleep(10000);
             }
 
         }

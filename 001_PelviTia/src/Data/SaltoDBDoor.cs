@@ -47,9 +47,9 @@ namespace PelviTia.Data
             // the key.
             var ReturnDoor = new SaltoDbDoor();
 
-            // Name starts as the item's name. A "Name" entry in the item properties overrides it
-            // below.
-            ReturnDoor.Name = door.Name;
+            // Name starts as the item's name without the "(Door) " prefix that ConvertDoorToItem adds.
+            // A "Name" entry in the item properties overrides it below.
+            ReturnDoor.Name = door.Name != null && door.Name.StartsWith("(Door) ") ? door.Name.Substring("(Door) ".Length) : door.Name;
 
             foreach (var field in ReturnDoor.GetType().GetProperties())
             {

@@ -41,10 +41,10 @@ namespace PelviTia.Data
         public static SaltoDbLocker ConvertItemToLocker(Item locker)
         {
             SaltoDbLocker ReturnLocker = new SaltoDbLocker();
-            // Taken unprefixed, while ConvertLockerToItem adds "(Locker) ": locker "A1" becomes
-            // item "(Locker) A1" and returns as locker "(Locker) A1". A "Name" property on the
+            // ConvertLockerToItem adds "(Locker) " to the item name, so it is taken off here: locker
+            // "A1" becomes item "(Locker) A1" and returns as locker "A1". A "Name" property on the
             // item overrides this.
-            ReturnLocker.Name = locker.Name;
+            ReturnLocker.Name = locker.Name != null && locker.Name.StartsWith("(Locker) ") ? locker.Name.Substring("(Locker) ".Length) : locker.Name;
             foreach (PropertyInfo field in ReturnLocker.GetType().GetProperties())
             {
                 var attrs = field.GetCustomAttributes<XmlElementAttribute>();

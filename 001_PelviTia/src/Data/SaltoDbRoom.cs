@@ -41,10 +41,10 @@ namespace PelviTia.Data
         public static SaltoDbRoom ConvertItemToRoom(Item room)
         {
             SaltoDbRoom ReturnRoom = new SaltoDbRoom();
-            // The loop overwrites this prefixed name when the item has a "Name" property. Items
-            // from ConvertRoomToItem have none, so a room named "101" comes back as "(Room) (Room)
-            // 101".
-            ReturnRoom.Name = "(Room) " + room.Name;
+            // The loop overwrites this name when the item has a "Name" property. Items from
+            // ConvertRoomToItem have none and carry the "(Room) " prefix, which is taken off here,
+            // so a room named "101" comes back as "101".
+            ReturnRoom.Name = room.Name != null && room.Name.StartsWith("(Room) ") ? room.Name.Substring("(Room) ".Length) : room.Name;
             foreach (PropertyInfo field in ReturnRoom.GetType().GetProperties())
             {
                 var attrs = field.GetCustomAttributes<XmlElementAttribute>();
