@@ -13,6 +13,7 @@ namespace PelviTia.Tests
             public Zone(Item item) : base(item) { }
 
             public int Count => GetItemProperty<int>("Count", 0);
+            public int Floor => GetItemProperty<int>("Floor");
             public Guid Camera => GetItemProperty<Guid>("Camera");
             public DateTime Since => GetItemProperty<DateTime>("Since");
             public void SetCount(int count) => SetItemProperty("Count", count.ToString());
@@ -41,6 +42,7 @@ namespace PelviTia.Tests
             Item saved = Configuration.Instance.GetItemConfiguration(PelviTiaDefinition.PelviTiaPluginId, kind, child.ID);
             Assert.Equal("Zone A", saved.Name);
             Assert.Equal(child, new Zone(saved));
+            Assert.Equal(new ItemWrap(child.Item), new ItemWrap(saved));
             Assert.Equal(3, new Zone(saved).Count);
             Configuration.Instance.DeleteItemConfiguration(PelviTiaDefinition.PelviTiaPluginId, saved);
         }
@@ -50,6 +52,7 @@ namespace PelviTia.Tests
         {
             Zone zone = new Zone(new Item { FQID = new FQID() });
             Assert.Equal(0, zone.Count);
+            Assert.Equal(0, zone.Floor);
             zone.Item.Properties["Camera"] = "not a guid";
             Assert.Equal(Guid.Empty, zone.Camera);
             Assert.Throws<NotSupportedException>(() => zone.Since);

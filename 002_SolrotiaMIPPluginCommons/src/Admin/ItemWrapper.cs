@@ -50,10 +50,10 @@ namespace Solrotia.MIPPluginCommons.Admin {
             if (obj == null) {
                 return false;
             }
-            if (!(obj is ItemWrapper)) {
+            if (!(obj is ItemWrap)) {
                 return false;
             }
-            ItemWrapper o = (ItemWrapper)obj;
+            ItemWrap o = (ItemWrap)obj;
             if (this.Item != null && o.Item == null) {
                 return false;
             }
@@ -67,6 +67,9 @@ namespace Solrotia.MIPPluginCommons.Admin {
                 return false;
             }
             if (this.Item.FQID.ObjectId != o.Item.FQID.ObjectId) {
+                return false;
+            }
+            if (this.Item.GetType() != o.Item.GetType()) {
                 return false;
             }
             return true;
@@ -97,7 +100,7 @@ namespace Solrotia.MIPPluginCommons.Admin {
             if (Item.Properties.ContainsKey(key)) {
                 return (K)converter(Item.Properties[key]);
             }
-            return (K)defaultValue;
+            return (K)(defaultValue ?? default(K));
         }
 
         /// <summary>
@@ -201,6 +204,9 @@ namespace Solrotia.MIPPluginCommons.Admin {
             if (this.Item.FQID.ObjectId != o.Item.FQID.ObjectId) {
                 return false;
             }
+            if (this.Item.GetType() != o.Item.GetType()) {
+                return false;
+            }
             return true;
         }
 
@@ -229,7 +235,7 @@ namespace Solrotia.MIPPluginCommons.Admin {
             if (Item.Properties.ContainsKey(key)) {
                 return (K)converter(Item.Properties[key]);
             }
-            return (K)defaultValue;
+            return (K)(defaultValue ?? default(K));
         }
 
         /// <summary>
